@@ -118,7 +118,7 @@ internal sealed class TeammateHealthLabel : MonoBehaviour
 
             string t = s.HideWhenDead && !_player.IsAlive
                 ? ""
-                : _text.Get(_player.Health, _player.MaxHealth, 1f, s.Decimals, s.Format);
+                : _text.Get(_player.Health, _player.MaxHealth, 1f, s.Decimals, s.Format, "");
             // A reference comparison is enough because HealthText is expected to return the same
             // string instance while its inputs stay the same; a new instance means the text
             // changed.

@@ -2,10 +2,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace MycopunkHealthNumbers
+namespace MycopunkShared
 {
     // Building blocks for game-styled labels.
-    internal static class GameText
+    internal static class GameHudText
     {
         // A TextMeshPro label copied from `template` and parented to `parent`. The copy's children are
         // destroyed, and `raycastTarget` is off because the label is purely visual.
@@ -35,28 +35,6 @@ namespace MycopunkHealthNumbers
             label.text = "";
             label.gameObject.SetActive(true);
             return label;
-        }
-
-        // Turns the underlay of the label's material on or off, and sets its offset, softness and
-        // colour. Used for the Shadow setting.
-        public static void SetShadow(TextMeshProUGUI label, bool on, Color color)
-        {
-            // fontMaterial returns a per-label material instance, so the underlay does not change
-            // the template's shared material.
-            var mat = label.fontMaterial;
-            if (mat == null) return;
-            if (on)
-            {
-                mat.EnableKeyword(ShaderUtilities.Keyword_Underlay);
-                mat.SetColor(ShaderUtilities.ID_UnderlayColor, color);
-                mat.SetFloat(ShaderUtilities.ID_UnderlayOffsetX, 0.6f);
-                mat.SetFloat(ShaderUtilities.ID_UnderlayOffsetY, -0.6f);
-                mat.SetFloat(ShaderUtilities.ID_UnderlaySoftness, 0.3f);
-            }
-            else
-            {
-                mat.DisableKeyword(ShaderUtilities.Keyword_Underlay);
-            }
         }
 
         // Writes the label text only when it changed, so an unchanged label is not laid out again.
