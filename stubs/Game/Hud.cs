@@ -4,6 +4,7 @@
 using System.Runtime.CompilerServices;
 using Pigeon.Movement;
 using TMPro;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -40,9 +41,13 @@ public static class GameHud
     public static Canvas Canvas { get; private set; }
     public static RunResultsScreen Results { get; private set; }
 
-    /// <summary>The HUD canvas, the local player with its health bar, PlayerLook with its title text, and the (closed) results screen.</summary>
+    /// <summary>
+    /// The network session (started as host: a lone game is its own host), the HUD canvas, the
+    /// local player with its health bar, PlayerLook with its title text, and the (closed) results screen.
+    /// </summary>
     public static Player LayOut()
     {
+        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
         Canvas = new GameObject("HUD Canvas", typeof(RectTransform), typeof(Canvas)).GetComponent<Canvas>();
         Canvas.renderMode = RenderMode.ScreenSpaceOverlay;
 
