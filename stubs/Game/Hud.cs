@@ -48,6 +48,7 @@ public static class GameHud
     public static Player LayOut()
     {
         new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
+        Player.MakePrefab();
         Canvas = new GameObject("HUD Canvas", typeof(RectTransform), typeof(Canvas)).GetComponent<Canvas>();
         Canvas.renderMode = RenderMode.ScreenSpaceOverlay;
 
