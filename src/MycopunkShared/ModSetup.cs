@@ -11,15 +11,20 @@ internal static class ModSetup
     // the exception rethrown, so the group is on or off as one.
     public static void PatchTogether(this Harmony harmony, params Type[] patchClasses)
     {
-        var patched = new List<System.Reflection.MethodBase>();
+        var patched = new List<PatchClassProcessor>();
         try
         {
             foreach (Type patchClass in patchClasses)
-                patched.AddRange(harmony.CreateClassProcessor(patchClass).Patch());
+            {
+                var processor = harmony.CreateClassProcessor(patchClass);
+                processor.Patch();
+                patched.Add(processor);
+            }
         }
         catch
         {
-            foreach (var method in patched) harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
+            // Each processor removes only its own class's patches.
+            foreach (var processor in patched) processor.Unpatch();
             throw;
         }
     }
