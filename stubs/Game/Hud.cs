@@ -1,5 +1,5 @@
-// Stand-in for the game's HUD: PlayerLook with its title text, the run-results screen, the
-// teammate HUD, and GameHud.LayOut, which builds them as the game would on a 1920x1080 overlay
+// Stand-in for the game's HUD: PlayerLook with its title text, the run-results screen, and
+// GameHud.LayOut, which builds them as the game would on a 1920x1080 overlay
 // canvas. Not the game's code.
 using System.Runtime.CompilerServices;
 using Pigeon.Movement;
@@ -22,18 +22,6 @@ namespace Pigeon.Movement
 
 /// <summary>The screen the game shows at the end of a run; shown while its GameObject is active.</summary>
 public class RunResultsScreen : MonoBehaviour { }
-
-public class TeammateHUD : MonoBehaviour
-{
-    TextMeshProUGUI nameText;
-    Player player;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Initialize(Player player)
-    {
-        this.player = player;
-    }
-}
 
 /// <summary>The host's call that lays out the game's HUD.</summary>
 public static class GameHud
