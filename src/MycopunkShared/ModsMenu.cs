@@ -1,9 +1,36 @@
+using System.Linq;
 using BepInEx;
+using BepInEx.Configuration;
 using HarmonyLib;
 
 namespace MycopunkShared;
 
+// The plugin's page in the game's settings menu: its settings tagged by ModsMenuTag.
 internal static class ModsMenu
 {
-    public static void Install(Harmony harmony, BaseUnityPlugin plugin) { }
+    static BaseUnityPlugin _plugin;
+
+    public static void Install(Harmony harmony, BaseUnityPlugin plugin)
+    {
+        _plugin = plugin;
+        harmony.Patch(AccessTools.Method(typeof(SettingsMenu), nameof(SettingsMenu.Open)),
+            postfix: new HarmonyMethod(typeof(ModsMenu), nameof(AddPage)));
+    }
+
+    // Runs as the menu opens: one item per tagged entry, named in the game's language. Values are
+    // text as in the .cfg; setting one sets the entry, which applies at once and saves the file.
+    static void AddPage(SettingsMenu __instance)
+    {
+        var page = new SettingsPage { Title = _plugin.Info.Metadata.Name };
+        foreach (var (_, entry) in _plugin.Config)
+            if (entry.Description.Tags.OfType<ModsMenuTag>().FirstOrDefault() is ModsMenuTag tag)
+                page.Items.Add(new SettingsItem
+                {
+                    Name = tag.Name(SettingsMenu.Language),
+                    Description = tag.Description(SettingsMenu.Language, entry.Description.Description),
+                    Value = () => TomlTypeConverter.ConvertToString(entry.BoxedValue, entry.SettingType),
+                    Set = text => entry.BoxedValue = TomlTypeConverter.ConvertToValue(text, entry.SettingType),
+                });
+        __instance.Pages.Add(page);
+    }
 }
