@@ -49,13 +49,13 @@ public class ModsMenuTests
     }
 
     [Fact]
-    public void ColorItemShowsAndTakesRrggbbaa()
+    public void ColorItemShowsRrggbbaaAndKeepsTheFilesOpacity()
     {
-        using var run = new PluginRun();
+        using var run = new PluginRun("[Style]\nColor = FFFFFF80\n");
         var color = OpenMenu("en").Single(i => i.Name == "Text color");
-        Assert.Equal("FFFFFFFF", color.Value());
+        Assert.Equal("FFFFFF80", color.Value());
 
-        color.Set("FF000080");
+        color.Set("FF0000FF");
         run.Frame();
 
         Assert.Equal("FF000080", color.Value());

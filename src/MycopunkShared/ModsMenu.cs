@@ -2,6 +2,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
+using UnityEngine;
 
 namespace MycopunkShared;
 
@@ -29,8 +30,15 @@ internal static class ModsMenu
                     Name = tag.Name(SettingsMenu.Language),
                     Description = tag.Description(SettingsMenu.Language, entry.Description.Description),
                     Value = () => TomlTypeConverter.ConvertToString(entry.BoxedValue, entry.SettingType),
-                    Set = text => entry.BoxedValue = TomlTypeConverter.ConvertToValue(text, entry.SettingType),
+                    Set = text => entry.BoxedValue = Parse(text, entry),
                 });
         __instance.Pages.Add(page);
+    }
+
+    // A colour chosen in the menu keeps the opacity the .cfg gives it.
+    static object Parse(string text, ConfigEntryBase entry)
+    {
+        object value = TomlTypeConverter.ConvertToValue(text, entry.SettingType);
+        return value is Color c && entry.BoxedValue is Color old ? new Color(c.r, c.g, c.b, old.a) : value;
     }
 }
