@@ -1,9 +1,14 @@
 // Stand-in for the engine's networking (Unity.Netcode, Unity.Collections): a NetworkManager with
-// spawned objects and named messages, and the byte buffers they carry. Not the engine's code.
+// spawned objects and named messages, and the byte buffers they carry; named messages travel
+// between processes over a loopback TCP port (the transport). Not the engine's code.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Threading;
 using UnityEngine;
 
 namespace Unity.Collections
@@ -87,12 +92,20 @@ namespace Unity.Netcode
         }
     }
 
-    /// <summary>The session: a host (server and local client 0) or a client. Incoming messages are handled in Update.</summary>
+    /// <summary>
+    /// The session: a host (server and local client 0) or a client. Socket threads queue what
+    /// arrives; Update handles it on the main thread.
+    /// </summary>
     public class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;
 
-        readonly Queue<(ulong sender, string name, byte[] payload)> m_Inbox = new();
+        /// <summary>A message, or (name null) a client that joined (payload empty) or a link gone (payload null). New each session.</summary>
+        ConcurrentQueue<(ulong sender, string name, byte[] payload)> m_Inbox = new();
+        /// <summary>The host's link to each client; a client's link to the host under ServerClientId.</summary>
+        readonly ConcurrentDictionary<ulong, NetworkStream> m_Links = new();
+        TcpListener m_Listener;
+        ulong m_LastClientId;
 
         public static NetworkManager Singleton { get; private set; }
 
@@ -109,6 +122,8 @@ namespace Unity.Netcode
 
         void Awake() => Singleton = this;
 
+        public void SetSingleton() => Singleton = this;
+
         void OnDestroy()
         {
             Shutdown();
@@ -124,25 +139,96 @@ namespace Unity.Netcode
             return true;
         }
 
+        /// <summary>The transport: the host takes clients on 127.0.0.1:port (0: a free one) and tells each its id (1, 2, ...). Returns the port.</summary>
+        public int Listen(int port)
+        {
+            var listener = m_Listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            var inbox = m_Inbox;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var link = new NetworkStream(listener.AcceptSocket(), true);
+                        ulong id = ++m_LastClientId;
+                        link.Write(BitConverter.GetBytes(id));
+                        m_Links[id] = link;
+                        inbox.Enqueue((id, null, Array.Empty<byte>()));
+                        Read(id, link, inbox);
+                    }
+                }
+                catch (Exception) { }   // the listener stopped
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        /// <summary>Joins the host on 127.0.0.1:port. Spawned ids start again, as the host's did.</summary>
+        public bool StartClient(int port)
+        {
+            if (IsListening) return false;
+            var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 };
+            socket.Connect(IPAddress.Loopback, port);
+            var link = new NetworkStream(socket, true);
+            var id = new byte[8];
+            link.ReadExactly(id);
+            socket.ReceiveTimeout = 0;
+            CustomMessagingManager = new CustomMessagingManager(this);
+            IsListening = IsClient = IsConnectedClient = true;
+            LocalClientId = BitConverter.ToUInt64(id);
+            foreach (var o in SpawnManager.SpawnedObjects.Values) o.IsSpawned = false;
+            SpawnManager.SpawnedObjects.Clear();
+            m_LastId = 0;
+            m_Links[ServerClientId] = link;
+            Read(ServerClientId, link, m_Inbox);
+            return true;
+        }
+
+        /// <summary>Queues each frame (sender, name, payload) from the link, then the link gone.</summary>
+        static void Read(ulong id, NetworkStream link, ConcurrentQueue<(ulong, string, byte[])> inbox) => new Thread(() =>
+        {
+            var reader = new BinaryReader(link);
+            try { while (true) inbox.Enqueue((reader.ReadUInt64(), reader.ReadString(), reader.ReadBytes(reader.ReadInt32()))); }
+            catch (Exception) { }   // closed by either side
+            inbox.Enqueue((id, null, null));
+        }) { IsBackground = true }.Start();
+
         public void Shutdown()
         {
+            m_Listener?.Stop();
+            m_Listener = null;
+            foreach (var link in m_Links.Values) link.Dispose();
+            m_Links.Clear();
             IsListening = IsServer = IsClient = IsConnectedClient = false;
             ConnectedClients.Clear();
-            m_Inbox.Clear();
+            m_Inbox = new();
         }
 
         internal void Send(ulong clientId, string name, byte[] payload)
         {
             if (!IsListening) return;
             if (clientId == LocalClientId) m_Inbox.Enqueue((LocalClientId, name, payload));
+            else if (m_Links.TryGetValue(clientId, out var link))
+            {
+                var frame = new MemoryStream();
+                using (var writer = new BinaryWriter(frame)) { writer.Write(LocalClientId); writer.Write(name); writer.Write(payload.Length); writer.Write(payload); }
+                try { link.Write(frame.ToArray()); } catch (IOException) { }   // its reader reports the link gone
+            }
         }
 
         void Update()
         {
-            while (m_Inbox.Count > 0)
+            while (m_Inbox.TryDequeue(out var m))
             {
-                var (sender, name, payload) = m_Inbox.Dequeue();
-                CustomMessagingManager?.Deliver(sender, name, payload);
+                if (m.name != null) CustomMessagingManager?.Deliver(m.sender, m.name, m.payload);
+                else if (!IsServer) Shutdown();   // the host is gone
+                else if (m.payload != null) ConnectedClients[m.sender] = new NetworkClient { ClientId = m.sender };
+                else
+                {
+                    ConnectedClients.Remove(m.sender);
+                    if (m_Links.TryRemove(m.sender, out var link)) link.Dispose();
+                }
             }
         }
 
