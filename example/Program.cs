@@ -45,7 +45,7 @@ static partial class Program
             catch (Exception e) { Console.WriteLine("error: " + (e.InnerException ?? e).Message); }
         }
         Chainloader.Unload(plugin);
-        Console.WriteLine($"plugin unloaded; methods still patched: {HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Count > 0)}, texts left: {UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include).Count(t => t.name.StartsWith("Health Numbers"))}");
+        Console.WriteLine($"plugin unloaded; methods still patched: {HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Count > 0)}, own label left: {UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Include).Count(t => t.name == "Health Numbers (local)")}");
         return 0;
     }
 
