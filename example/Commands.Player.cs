@@ -4,10 +4,13 @@ using Pigeon.Movement;
 static partial class Program
 {
     [Command("health", "health <value> [max]")]
-    static void Health(string[] args)
+    static void Health(string[] args) => SetHealth(Player.LocalPlayer, args);
+
+    /// <summary>A player's health, and its max when given.</summary>
+    static void SetHealth(Player player, string[] args)
     {
-        Player.LocalPlayer.Health = Number(args[0]);
-        if (args.Length > 1) Player.LocalPlayer.MaxHealth = Number(args[1]);
+        player.Health = Number(args[0]);
+        if (args.Length > 1) player.MaxHealth = Number(args[1]);
     }
 
     [Command("max", "max <value>")]

@@ -13,12 +13,7 @@ static partial class Program
     static void AddTeammate(string[] args) => TeammateHUD.Join(args[0], Number(args[1]), Number(args[2]));
 
     [Command("teammate-health", "teammate-health <name> <value> [max]")]
-    static void TeammateHealth(string[] args)
-    {
-        Player p = Teammate(args[0]);
-        p.Health = Number(args[1]);
-        if (args.Length > 2) p.MaxHealth = Number(args[2]);
-    }
+    static void TeammateHealth(string[] args) => SetHealth(Teammate(args[0]), args[1..]);
 
     [Command("teammate-die", "teammate-die <name>")]
     static void TeammateDie(string[] args) => Teammate(args[0]).Health = 0f;
