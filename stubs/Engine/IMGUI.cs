@@ -35,7 +35,7 @@ namespace UnityEngine
 
     public sealed class GUIStyleState
     {
-        public Color textColor { get; set; } = Color.black;
+        public Color textColor { get; set; } = new(0f, 0f, 0f, 1f);
     }
 
     public sealed class GUIStyle

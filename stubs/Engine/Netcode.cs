@@ -115,7 +115,6 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
         public readonly Dictionary<ulong, NetworkClient> ConnectedClients = new();

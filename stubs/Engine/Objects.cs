@@ -37,8 +37,6 @@ namespace UnityEngine
             else if (obj is not null) obj.m_Destroyed = true;
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
         /// <summary>Copies the original's GameObject with its components and children.</summary>
@@ -139,7 +137,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_Components.OfType<T>().FirstOrDefault(c => !((Component)(object)c).m_Destroyed);
         public Component GetComponent(Type type) => m_Components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.m_Destroyed);
-        public T[] GetComponents<T>() => m_Components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
@@ -290,9 +287,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 }

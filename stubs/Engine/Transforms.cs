@@ -1,14 +1,13 @@
 // Stand-in for the engine's transforms, canvases and cameras (UnityEngine): the hierarchy and
 // the layout math the plugin reads. An overlay canvas's world space is screen pixels, origin
 // bottom-left. Not the engine's code.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new();
@@ -20,9 +19,7 @@ namespace UnityEngine
         public virtual Vector3 localScale { get; set; } = Vector3.one;
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
-        public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public void SetSiblingIndex(int index)
         {
@@ -54,8 +51,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => localToWorldMatrix.MultiplyVector(Vector3.forward);
-
-        public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
         internal virtual void CopyFrom(Transform other)
         {
@@ -230,8 +225,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetColor(int id, Color value) => m_Colors[id] = value;
-        public Color GetColor(int id) => m_Colors.TryGetValue(id, out var c) ? c : default;
         public void SetFloat(int id, float value) => m_Floats[id] = value;
-        public float GetFloat(int id) => m_Floats.TryGetValue(id, out var f) ? f : 0f;
     }
 }
