@@ -37,8 +37,6 @@ namespace UnityEngine
             else if (obj is not null) obj.m_Destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-
         /// <summary>Copies the original's GameObject with its components and children.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
