@@ -1,7 +1,6 @@
 // Stand-in for the game's HUD: PlayerLook with its title text, the run-results screen, and
 // GameHud.LayOut, which builds them as the game would on a 1920x1080 overlay
 // canvas. Not the game's code.
-using System.Runtime.CompilerServices;
 using Pigeon.Movement;
 using TMPro;
 using Unity.Netcode;
