@@ -168,7 +168,7 @@ namespace MycopunkHealthNumbers
             else
                 Plugin.Log.LogInfo("[damage]   no health change (blocked, mitigated or deferred)" + guard);
             if (_guardBefore && !guardAfter)
-                Plugin.Log.LogInfo($"[guard] t={Time.time:0.00} used: the hit left {F(_newHealth)}");
+                Plugin.Log.LogInfo($"[guard] t={Time.time:0.00} used: the hit left {F(_healthSet ? _newHealth : __instance.Health)}");
             if (_healthSet && _newHealth <= 0f)
                 Plugin.Log.LogInfo($"[guard] t={Time.time:0.00} killed (guard was {(_guardBefore ? "on" : "off")} before the hit)");
         }

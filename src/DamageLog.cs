@@ -119,7 +119,7 @@ internal static class DamageLog
 
             // The guard was used up by this hit, or the hit killed.
             if (_guardBefore && !guardAfter)
-                Plugin.Log.LogInfo($"[guard] t={UnityEngine.Time.time:0.00} used: the hit left {F(_newHealth)}");
+                Plugin.Log.LogInfo($"[guard] t={UnityEngine.Time.time:0.00} used: the hit left {F(_healthSet ? _newHealth : __instance.Health)}");
             if (_healthSet && _newHealth <= 0f)
                 Plugin.Log.LogInfo($"[guard] t={UnityEngine.Time.time:0.00} killed (guard was {(_guardBefore ? "on" : "off")} before the hit)");
         }
