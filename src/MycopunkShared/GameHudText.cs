@@ -40,9 +40,8 @@ namespace MycopunkShared
         // Writes the label text only when it changed, so an unchanged label is not laid out again.
         public static void SetText(TextMeshProUGUI label, string text)
         {
-            // The string comparison skips equal text; the reference comparison also catches a null
-            // compared with a null.
-            if (label.text != text && label.text != (object)text)
+            // The string comparison also treats a null compared with a null as equal.
+            if (label.text != text)
                 label.text = text;
         }
 
