@@ -53,10 +53,10 @@ internal sealed class BossHealthLabel : MonoBehaviour
     /// <summary>
     /// Runs on every bar Update, so the GetComponent check keeps it to one label per bar.
     /// </summary>
-    private static void Attach(MonoBehaviour __instance)
+    private static void Attach(MonoBehaviour bar)
     {
-        if (__instance != null && __instance.GetComponent<BossHealthLabel>() == null)
-            __instance.gameObject.AddComponent<BossHealthLabel>();
+        if (bar != null && bar.GetComponent<BossHealthLabel>() == null)
+            bar.gameObject.AddComponent<BossHealthLabel>();
     }
 
     private void LateUpdate()
@@ -82,18 +82,18 @@ internal sealed class BossHealthLabel : MonoBehaviour
         bool approximate = false;
         bool useHealthPercent = false;
 
-        var game = GetComponent<BossHealthbar>();
-        if (game != null)
+        var bossBar = GetComponent<BossHealthbar>();
+        if (bossBar != null)
         {
-            var boss = game.target;
+            var boss = bossBar.target;
             if (boss == null) { Hide(); return; }
-            bar = game.healthbar;
-            title = game.nameText;
+            bar = bossBar.healthbar;
+            title = bossBar.nameText;
 
             // An amalgamation that can't be killed shows the event's instance cap minus damage
             // taken. For example, a cap of 1000 with 250 taken shows 750 / 1000. The cap falls
             // back to 1000 when the current event is not an AmalgamationGlobalEvent.
-            if (game is AmalgamationHealthbar amalgamation)
+            if (bossBar is AmalgamationHealthbar amalgamation)
             {
                 if (amalgamation.canBeKilled) { bar = amalgamation.totalHealthbar; }
                 else
@@ -119,8 +119,8 @@ internal sealed class BossHealthLabel : MonoBehaviour
                     // The host reads the total max itself. A client asks BossNetwork, whose answer
                     // also replaces the ratio.
                     float networkMax = boss.IsServer ? boss.totalMaxHealth : 0f;
-                    if (!boss.IsServer && MycopunkHealthNumbers.Plugin.BossNetwork != null &&
-                        MycopunkHealthNumbers.Plugin.BossNetwork.TryGet(boss, out float max, out float syncedRatio))
+                    if (!boss.IsServer && Plugin.BossNetwork != null &&
+                        Plugin.BossNetwork.TryGet(boss, out float max, out float syncedRatio))
                     {
                         networkMax = max;
                         ratio = syncedRatio;
@@ -146,32 +146,32 @@ internal sealed class BossHealthLabel : MonoBehaviour
         }
         else
         {
-            var boss = GetComponent<RhombominationHealthbar>();
-            if (boss == null) { Hide(); return; }
-            var source = boss.source;
+            var rhombominationBar = GetComponent<RhombominationHealthbar>();
+            if (rhombominationBar == null) { Hide(); return; }
+            var source = rhombominationBar.source;
             var core = source != null ? source.Core : null;
             if (core == null) { Hide(); return; }
-            bar = boss.healthbar;
+            bar = rhombominationBar.healthbar;
             rawHealth = core.Health;
             rawMax = core.MaxHealth;
         }
 
         // Hidden when the bar has no RectTransform parent or the values can't give a finite ratio.
-        if (bar == null || !bar.isActiveAndEnabled || bar.rectTransform.parent is not RectTransform rect ||
+        if (bar == null || !bar.isActiveAndEnabled || bar.rectTransform.parent is not RectTransform parent ||
             rawMax <= 0f || float.IsNaN(rawHealth) || float.IsNaN(rawMax) ||
             float.IsInfinity(rawHealth) || float.IsInfinity(rawMax))
         { Hide(); return; }
 
         // The label is a child of the bar's parent, so it is rebuilt when that parent changes.
-        if (_label == null || _parent != rect)
+        if (_label == null || _parent != parent)
         {
             if (_label != null) Destroy(_label.gameObject);
             if (title == null && Pigeon.Movement.PlayerLook.Instance != null)
                 title = Pigeon.Movement.PlayerLook.Instance.PlayerTitleText;
             // With no template text, this returns and tries again next frame.
             if (title == null) return;
-            _parent = rect;
-            _label = GameText.Create(title, rect, "Boss Health Numbers");
+            _parent = parent;
+            _label = GameText.Create(title, parent, "Boss Health Numbers");
             _label.alignment = TextAlignmentOptions.Center;
             _label.fontSize = 16f;
             _label.fontStyle = FontStyles.Bold;
