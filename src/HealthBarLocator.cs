@@ -67,14 +67,14 @@ internal sealed class HealthBarLocator
         // With X scale forced to 1, the rect's right end stays where the full-size bar ends,
         // whatever the bar's X scale.
         Vector3 localScale = _bar.localScale;
-        Matrix4x4 localsToParent = Matrix4x4.TRS(
+        Matrix4x4 localToParent = Matrix4x4.TRS(
             _bar.localPosition, _bar.localRotation, new Vector3(1f, localScale.y, localScale.z));
-        Matrix4x4 toRootLocal = parent != null ? parent.localToWorldMatrix * localsToParent : localsToParent;
+        Matrix4x4 localToWorld = parent != null ? parent.localToWorldMatrix * localToParent : localToParent;
         Rect rect = _bar.rect;
-        _corners[0] = toRootLocal.MultiplyPoint3x4(new Vector3(rect.xMin, rect.yMin, 0f));
-        _corners[1] = toRootLocal.MultiplyPoint3x4(new Vector3(rect.xMin, rect.yMax, 0f));
-        _corners[2] = toRootLocal.MultiplyPoint3x4(new Vector3(rect.xMax, rect.yMax, 0f));
-        _corners[3] = toRootLocal.MultiplyPoint3x4(new Vector3(rect.xMax, rect.yMin, 0f));
+        _corners[0] = localToWorld.MultiplyPoint3x4(new Vector3(rect.xMin, rect.yMin, 0f));
+        _corners[1] = localToWorld.MultiplyPoint3x4(new Vector3(rect.xMin, rect.yMax, 0f));
+        _corners[2] = localToWorld.MultiplyPoint3x4(new Vector3(rect.xMax, rect.yMax, 0f));
+        _corners[3] = localToWorld.MultiplyPoint3x4(new Vector3(rect.xMax, rect.yMin, 0f));
 
         // A bounding box over all four corners keeps the result axis-aligned even if the bar is
         // rotated.
