@@ -19,7 +19,7 @@ namespace MycopunkHealthNumbers;
 // current are marked. The local player's gear is listed after that.
 internal static class StatDump
 {
-    private const BindingFlags InstanceFields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+    private const BindingFlags InstanceMembers = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
     public static void Write()
     {
@@ -45,7 +45,7 @@ internal static class StatDump
         AppendTable(sb, "Player", typeof(Player), prefab, current);
 
         // upgradeVariables is reached by reflection.
-        FieldInfo upgradeField = typeof(Player).GetField("upgradeVariables", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+        FieldInfo upgradeField = typeof(Player).GetField("upgradeVariables", InstanceMembers);
         if (upgradeField != null)
         {
             object baseVariables = prefab != null ? upgradeField.GetValue(prefab) : null;
@@ -102,7 +102,7 @@ internal static class StatDump
 
     private static object AccessProperty(object obj, string name)
     {
-        return obj.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(obj);
+        return obj.GetType().GetProperty(name, InstanceMembers)?.GetValue(obj);
     }
 
     private static void AppendTable(StringBuilder sb, string title, Type type, object baseObj, object curObj)
@@ -160,9 +160,9 @@ internal static class StatDump
     {
         // Only types from the game's own assembly are walked, so engine base classes such as
         // MonoBehaviour add no rows.
-        Assembly mods = typeof(Player).Assembly;
+        Assembly gameAssembly = typeof(Player).Assembly;
         var chain = new List<Type>();
-        for (Type t = type; t != null && t.Assembly == mods; t = t.BaseType)
+        for (Type t = type; t != null && t.Assembly == gameAssembly; t = t.BaseType)
         {
             // Inserting at the front puts the most basic type first, so inherited fields are
             // listed before the derived ones.
@@ -171,7 +171,7 @@ internal static class StatDump
 
         foreach (Type baseType in chain)
         {
-            foreach (FieldInfo field in baseType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            foreach (FieldInfo field in baseType.GetFields(InstanceMembers | BindingFlags.DeclaredOnly))
             {
                 Type t = field.FieldType;
                 object value;
@@ -191,7 +191,7 @@ internal static class StatDump
                 {
                     sb.AppendLine("| `" + name + "` | " + Format(value) + " |");
                 }
-                else if (depth < 2 && t.IsValueType && !t.IsPrimitive && t.Assembly == mods && value != null)
+                else if (depth < 2 && t.IsValueType && !t.IsPrimitive && t.Assembly == gameAssembly && value != null)
                 {
                     AppendFieldsRecursive(sb, value, t, name + ".", depth + 1);
                 }
@@ -220,7 +220,7 @@ internal static class StatDump
 
         foreach (Type baseType in chain)
         {
-            foreach (FieldInfo field in baseType.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            foreach (FieldInfo field in baseType.GetFields(InstanceMembers | BindingFlags.DeclaredOnly))
             {
                 // This follows Unity's rule: public and not [NonSerialized], or marked
                 // [SerializeField].
