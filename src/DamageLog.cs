@@ -34,18 +34,18 @@ internal static class DamageLog
     {
         if (BeforeTakeDamage == null) return;
         var del = BeforeTakeDamage.GetValue(p) as Delegate;
-        var now = "none";
+        var handlers = "none";
         if (del != null)
         {
             var names = new List<string>();
             foreach (var d in del.GetInvocationList())
                 names.Add((d.Method.DeclaringType != null ? d.Method.DeclaringType.Name + "." : "") + d.Method.Name);
-            now = string.Join(", ", names);
+            handlers = string.Join(", ", names);
         }
         // Logged only when the handler list differs from the last one logged.
-        if (now == _lastHandlers) return;
-        _lastHandlers = now;
-        Plugin.Log.LogInfo($"[damage] OnBeforeTakeDamage handlers: {now}");
+        if (handlers == _lastHandlers) return;
+        _lastHandlers = handlers;
+        Plugin.Log.LogInfo($"[damage] OnBeforeTakeDamage handlers: {handlers}");
     }
 
     private static string DescribeSource(IDamageSource source)
@@ -86,9 +86,9 @@ internal static class DamageLog
             // Lets SetHealthPatch capture only the health set during this hit.
             _inDamage = true;
             _healthSet = false;
-            // Whether the hit ignores the guard is read from its damage flags.
             _guardBefore = Guard(__instance);
             LogHandlers(__instance);
+            // Whether the hit ignores the guard is read from its damage flags.
             var flags = data.damageFlags;
             bool ignores = ((int)flags & IgnoresGuardFlags) != 0;
             Plugin.Log.LogInfo($"[damage] t={UnityEngine.Time.time:0.00} raw={F(data.damage)} " +
