@@ -12,7 +12,7 @@ namespace MycopunkHealthNumbers;
 
 [BepInPlugin(Guid, Name, Version)]
 [BepInDependency("doku_macaron.mycopunk.macaroncore", "1.1.0")]
-[MycoModAttribute(null, ModFlags.ClientSide)]
+[MycoMod(null, ModFlags.ClientSide)]
 public class Plugin : BaseUnityPlugin
 {
     public const string Guid = "solnerio.mycopunk.healthnumbers";
