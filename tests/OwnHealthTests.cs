@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests;
 
-// Jobs 1, 2, 3, 10 and 11: the local player's own health numbers, from load to unload.
+// The local player's own health numbers, from load to unload: both renderers, the cap and the settings file.
 public class OwnHealthTests
 {
     const string Label = "Health Numbers (local)";
