@@ -6,11 +6,11 @@ static partial class Program
 {
     static readonly SettingsMenu settingsMenu = new();
 
-    /// <summary>Opens the menu and prints its items; "set" sets an item (by index or name) and prints it.</summary>
+    /// <summary>Opens the menu and prints its items; "set" sets an item (by index or name), opening the menu if need be, and prints it.</summary>
     [Command("menu", "menu [set <index|name> <value>]")]
     static void Menu(string[] args)
     {
-        if (args.Length == 0) settingsMenu.Open();
+        if (args.Length == 0 || settingsMenu.Pages.Count == 0) settingsMenu.Open();
         var items = settingsMenu.Pages.SelectMany(p => p.Items).ToList();
         if (args.Length > 0)
         {
